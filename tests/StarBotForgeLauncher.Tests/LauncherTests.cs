@@ -16,8 +16,8 @@ public class LauncherTests
         string release = Path.Combine(root, "releases", "1.0-7");
         Directory.CreateDirectory(release);
         File.Copy(typeof(StarBotForgeLauncher).Assembly.Location, Path.Combine(root, "StarBotForgeLauncher.exe"));
-        File.WriteAllText(Path.Combine(release, "StarBotForgeShell.exe"), "shell");
-        string digest; using (var sha256 = SHA256.Create()) digest = BitConverter.ToString(sha256.ComputeHash(File.ReadAllBytes(Path.Combine(release, "StarBotForgeShell.exe")))).Replace("-", "").ToLowerInvariant();
+        byte[] shell = { 1, 2, 3 }; File.WriteAllBytes(Path.Combine(release, "StarBotForgeShell.exe"), shell);
+        string digest; using (var sha256 = SHA256.Create()) digest = BitConverter.ToString(sha256.ComputeHash(shell)).Replace("-", "").ToLowerInvariant();
         File.WriteAllText(Path.Combine(release, "release-manifest.json"), "{\"version\":\"1.0\",\"build_id\":\"7\",\"files\":[{\"path\":\"StarBotForgeShell.exe\",\"sha256\":\"" + digest + "\"}]}");
         byte[] signature = new byte[256]; for (int i = 0; i < signature.Length; i++) signature[i] = 0x11;
         File.WriteAllText(Path.Combine(release, "release-manifest.sig"), Convert.ToBase64String(signature));
