@@ -41,16 +41,15 @@ public class LauncherTests
     }
 
     [Theory]
-    [InlineData("{\"release\":\"1.0-6\"}")]
-    [InlineData("null")]
-    public void FailedUpdateRollsBackToThePreviousReleaseWhenThereIsOne(string previous)
+    [InlineData("{\"release\":\"1.0-6\"}", "1.0-6", false)]
+    [InlineData("null", "1.0-7", true)]
+    public void FailedUpdateRollsBackToThePreviousReleaseWhenThereIsOne(string previous, string release, bool markerLeft)
     {
         string root = Root("{\"release\":\"1.0-7\"}", "{\"previous\":" + previous + ",\"attempted\":false}");
         Assert.Equal(1, VerifyOnly(root));
-        bool marker = File.Exists(Path.Combine(root, "activation-pending.json"));
-        if (previous == "null") { Assert.True(marker); Assert.Equal(true, Json(root, "activation-pending.json")["attempted"]); }
-        else Assert.False(marker);
-        Assert.Equal(previous == "null" ? "1.0-7" : "1.0-6", Json(root, "current.json")["release"]);
+        Assert.Equal(markerLeft, File.Exists(Path.Combine(root, "activation-pending.json")));
+        if (markerLeft) Assert.Equal(true, Json(root, "activation-pending.json")["attempted"]);
+        Assert.Equal(release, Json(root, "current.json")["release"]);
     }
 
     [Fact]
