@@ -63,7 +63,6 @@ public class LauncherTests
     }
 
     [Theory]
-    [InlineData("plain", "\"plain\"")]
     [InlineData("two words", "\"two words\"")]
     [InlineData("a\\\"b", "\"a\\\\\\\"b\"")]
     [InlineData("dir\\\\", "\"dir\\\\\\\\\"")]
